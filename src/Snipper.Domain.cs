@@ -20,6 +20,83 @@ namespace Snipper.Domain.Models
         public string ErrorMessage { get; init; } = string.Empty;
     }
 
+    /// <summary>
+    /// The base of every annotation drawn on a screenshot. Its bounds raise
+    /// PropertyChanged so a bound view follows edits, moves and undo.
+    /// </summary>
+    public abstract class Annotation : INotifyPropertyChanged
+    {
+        private double _x;
+        private double _y;
+        private double _width;
+        private double _height;
+
+        /// <summary>Raised when a property's value changes.</summary>
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        /// <summary>Left edge, or the start point's X for lines and arrows.</summary>
+        public double X
+        {
+            get => _x;
+            set
+            {
+                if (_x != value)
+                {
+                    _x = value;
+                    OnPropertyChanged(nameof(X));
+                }
+            }
+        }
+
+        /// <summary>Top edge, or the start point's Y for lines and arrows.</summary>
+        public double Y
+        {
+            get => _y;
+            set
+            {
+                if (_y != value)
+                {
+                    _y = value;
+                    OnPropertyChanged(nameof(Y));
+                }
+            }
+        }
+
+        /// <summary>Width of the annotation's bounds.</summary>
+        public double Width
+        {
+            get => _width;
+            set
+            {
+                if (_width != value)
+                {
+                    _width = value;
+                    OnPropertyChanged(nameof(Width));
+                }
+            }
+        }
+
+        /// <summary>Height of the annotation's bounds.</summary>
+        public double Height
+        {
+            get => _height;
+            set
+            {
+                if (_height != value)
+                {
+                    _height = value;
+                    OnPropertyChanged(nameof(Height));
+                }
+            }
+        }
+
+        /// <summary>Raises PropertyChanged for the named property.</summary>
+        protected void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+
     public class BlurAnnotation : Annotation
     {
         public int BlurStrength { get; set; } = 10;
@@ -912,6 +989,62 @@ namespace Snipper.Domain.Interfaces
         /// Reverses the change.
         /// </summary>
         void Undo();
+    }
+}
+
+namespace Snipper.Domain.Interfaces
+{
+    public interface IUndoService
+    {
+        /// <summary>
+        /// Raised when CanUndo may have changed.
+        /// </summary>
+        event EventHandler? CanUndoChanged;
+
+        /// <summary>
+        /// Raised when CanRedo may have changed.
+        /// </summary>
+        event EventHandler? CanRedoChanged;
+
+        /// <summary>
+        /// Whether there is an action to undo.
+        /// </summary>
+        bool CanUndo { get; }
+
+        /// <summary>
+        /// Whether there is an undone action to redo.
+        /// </summary>
+        bool CanRedo { get; }
+
+        /// <summary>
+        /// Records an action that has already been applied, and clears the redo history.
+        /// </summary>
+        void Record(IUndoableAction action);
+
+        /// <summary>
+        /// Reverses the most recent action.
+        /// </summary>
+        void Undo();
+
+        /// <summary>
+        /// Re-applies the most recently undone action.
+        /// </summary>
+        void Redo();
+
+        /// <summary>
+        /// Empties both histories.
+        /// </summary>
+        void Clear();
+
+        /// <summary>
+        /// Hands out both histories, leaving the service empty.
+        /// </summary>
+        object SaveState();
+
+        /// <summary>
+        /// Puts back histories that SaveState handed out.
+        /// </summary>
+        void RestoreState(object state);
     }
 }
 
