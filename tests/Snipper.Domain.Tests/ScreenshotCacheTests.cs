@@ -6,11 +6,14 @@ using Snipper.Domain.Models;
 
 namespace Snipper.Domain.Tests
 {
-    public class ScreenshotCacheTests : IDisposable
+    /// <summary>
+    /// Points the static screenshot cache at a fresh temporary folder for each test, and removes it after.
+    /// </summary>
+    public abstract class TemporaryCacheTests : IDisposable
     {
-        private readonly string _cacheDirectory = Path.Combine(Path.GetTempPath(), "snipper-tests-" + Guid.NewGuid());
+        protected readonly string _cacheDirectory = Path.Combine(Path.GetTempPath(), "snipper-tests-" + Guid.NewGuid());
 
-        public ScreenshotCacheTests()
+        protected TemporaryCacheTests()
         {
             Screenshot.OverrideCacheDirectoryForTesting(_cacheDirectory);
         }
@@ -19,6 +22,10 @@ namespace Snipper.Domain.Tests
         {
             Directory.Delete(_cacheDirectory, recursive: true);
         }
+    }
+
+    public class ScreenshotCacheTests : TemporaryCacheTests
+    {
 
         [Fact]
         public void BytesAreReadBackUntilCleanup()

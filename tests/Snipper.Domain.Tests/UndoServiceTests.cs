@@ -5,22 +5,16 @@ using Snipper.Domain.Services.Actions;
 
 namespace Snipper.Domain.Tests
 {
-    public class UndoServiceTests : IDisposable
+    public class UndoServiceTests : TemporaryCacheTests
     {
-        private readonly string _cacheDirectory = Path.Combine(Path.GetTempPath(), "snipper-tests-" + Guid.NewGuid());
         private readonly IUndoService _undo = new UndoService();
         private readonly Screenshot _screenshot;
         private readonly ShapeAnnotation _box = new(ShapeType.Box, 0, 0, 10, 10, "#FF0000", "Transparent", 4);
 
         public UndoServiceTests()
         {
-            Screenshot.OverrideCacheDirectoryForTesting(_cacheDirectory);
+            // Made here, not in a field initializer, so that the base constructor has moved the cache first.
             _screenshot = new Screenshot("Capture 1", [1]);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_cacheDirectory, recursive: true);
         }
 
         private void Add(Annotation annotation)
