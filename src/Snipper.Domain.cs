@@ -1052,10 +1052,10 @@ namespace Snipper.Domain.Services
 {
     using Snipper.Domain.Interfaces;
 
-    public class UndoService : Snipper.Domain.Interfaces.IUndoService
+    public class UndoService : IUndoService
     {
-        private readonly Stack<Snipper.Domain.Interfaces.IUndoableAction> _undoStack = new();
-        private readonly Stack<Snipper.Domain.Interfaces.IUndoableAction> _redoStack = new();
+        private readonly Stack<IUndoableAction> _undoStack = new();
+        private readonly Stack<IUndoableAction> _redoStack = new();
 
         public event EventHandler? CanUndoChanged;
         public event EventHandler? CanRedoChanged;
@@ -1063,7 +1063,7 @@ namespace Snipper.Domain.Services
         public bool CanUndo => _undoStack.Count > 0;
         public bool CanRedo => _redoStack.Count > 0;
 
-        public void Record(Snipper.Domain.Interfaces.IUndoableAction action)
+        public void Record(IUndoableAction action)
         {
             // A new action clears the redo history, because redoing past it would apply changes
             // out of order.
@@ -1122,8 +1122,8 @@ namespace Snipper.Domain.Services
 
             // An object of any other shape leaves both stacks empty instead of throwing.
             if (state is ITuple tuple && tuple.Length == 2
-                && tuple[0] is Snipper.Domain.Interfaces.IUndoableAction[] undos
-                && tuple[1] is Snipper.Domain.Interfaces.IUndoableAction[] redos)
+                && tuple[0] is IUndoableAction[] undos
+                && tuple[1] is IUndoableAction[] redos)
             {
                 // Pushing from the end back to the start restores the original order, with index 0
                 // on top again.
@@ -1149,7 +1149,7 @@ namespace Snipper.Domain.Services.Actions
     /// <summary>
     /// Undoable action to add an annotation.
     /// </summary>
-    public class AddAnnotationAction : Snipper.Domain.Interfaces.IUndoableAction
+    public class AddAnnotationAction : IUndoableAction
     {
         private readonly IList<Annotation>[] _collections;
         private readonly Annotation _annotation;
@@ -1185,7 +1185,7 @@ namespace Snipper.Domain.Services.Actions
     /// <summary>
     /// Undoable action to delete an annotation.
     /// </summary>
-    public class DeleteAnnotationAction : Snipper.Domain.Interfaces.IUndoableAction
+    public class DeleteAnnotationAction : IUndoableAction
     {
         private readonly IList<Annotation>[] _collections;
         private readonly Annotation _annotation;
@@ -1219,7 +1219,7 @@ namespace Snipper.Domain.Services.Actions
     /// <summary>
     /// Undoable action to record an annotation move or resize.
     /// </summary>
-    public class MoveAnnotationAction : Snipper.Domain.Interfaces.IUndoableAction
+    public class MoveAnnotationAction : IUndoableAction
     {
         private readonly Annotation _annotation;
         private readonly double _oldX, _oldY;
